@@ -403,6 +403,7 @@ namespace Remote_Utility
 						GC.Collect (1);
 					} else if (SendPhotoAgain == true) {
 						SendPhotoAgain = false;
+						SendPhoto ();
 						GC.Collect (1);
 					} else {
 						if (buffer == null) {//SI YA NO HAY NADA QUE DESCARGAR, CIERRA CONEXION Y LA ELIMINA
