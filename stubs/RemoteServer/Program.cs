@@ -101,7 +101,7 @@ public class RemoteServer
 				Send ("OK"u8.ToArray ());
 				Send ("BTNS"u8.ToArray ());
 				Send (Encoding.UTF8.GetBytes (buttons));
-				Send (File.ReadAllBytes (screen));
+				SendScreen (screen);
 			}
 			try {
 				while ((line = ReadLine (s)) != null) {
