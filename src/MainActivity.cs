@@ -166,7 +166,7 @@ namespace Remote_Utility
 								clientReceive ();
 
 							} catch (System.Exception e) {
-								Toast.MakeText (this, e.Message, ToastLength.Short).Show ();
+								RunOnUiThread (() => Toast.MakeText (this, e.Message, ToastLength.Short).Show ());
 							}
 						});
 					} else {
@@ -178,7 +178,7 @@ namespace Remote_Utility
 					}
 				} else {
 					pin = "";
-					stream.Close ();
+					stream?.Close ();
 					client.Close ();
 					Toast.MakeText (this, "Conexion no establecida. Porfavor revise la configuración del servidor", ToastLength.Long).Show ();
 				}
@@ -186,7 +186,7 @@ namespace Remote_Utility
 			}
 			catch {
 				pin = "";
-				stream.Close ();
+				stream?.Close ();
 				client.Close ();
 				Toast.MakeText (this, "Conexion no establecida. Porfavor revise la configuración del servidor", ToastLength.Long).Show ();
 			}
@@ -202,7 +202,7 @@ namespace Remote_Utility
 
 
 			var scanner = new ZXing.Mobile.MobileBarcodeScanner ();
-			var result = await scanner.Scan ();
+			var result = await scanner.Scan (options);
 			if (result != null) {
 				try {
 					resultQR = result.Text.Split ('#');
@@ -229,6 +229,8 @@ namespace Remote_Utility
 
 				while (leng > 0) {
 					int bytesRead = ns.Read (datalength, offset, leng);
+					if (bytesRead == 0)
+						return null;
 					offset += bytesRead;
 					leng -= bytesRead;
 				}
@@ -239,6 +241,8 @@ namespace Remote_Utility
 				if (Add_Buttons == true) {
 					while (leng > 0) {
 						int bytesRead = ns.Read (buffer2, offset, leng);
+						if (bytesRead == 0)
+							return null;
 						offset += bytesRead;
 						leng -= bytesRead;
 					}
@@ -248,7 +252,7 @@ namespace Remote_Utility
 						HideAllImageButtons ();
 
 						//Clear old Photo buttons
-						PhotoCommands.Clear ();
+						lock (PhotoCommands) PhotoCommands.Clear ();
 						string[] Buttons_Text = ButtonText.Split ('#');
 						if (Buttons_Text.Length >= 1) {
 							for (int i = 0; i < Buttons_Text.Length; i++) {
@@ -256,7 +260,7 @@ namespace Remote_Utility
 								if (Buttons_Text [i].StartsWith ("photo*")) {
 									//Take the word photo off the button text
 									Buttons_Text [i] = Buttons_Text [i].Replace ("photo*", "");
-									PhotoCommands.Add (Buttons_Text [i]);
+									lock (PhotoCommands) PhotoCommands.Add (Buttons_Text [i]);
 								}
 
 								switch (i) {
@@ -306,7 +310,7 @@ namespace Remote_Utility
 							}
 						}
 					} catch (System.Exception e) {
-						Toast.MakeText (this, e.Message, ToastLength.Short).Show ();
+						RunOnUiThread (() => Toast.MakeText (this, e.Message, ToastLength.Short).Show ());
 					}
 
 
@@ -317,6 +321,8 @@ namespace Remote_Utility
 					//lee los datos mientras no termine con la longitud
 					while (leng > 0) {
 						int bytesRead = ns.Read (buffer2, offset, leng);
+						if (bytesRead == 0)
+							return null;
 						offset += bytesRead;
 						leng -= bytesRead;
 					}
@@ -342,6 +348,8 @@ namespace Remote_Utility
 				else {
 					while (leng > 0) {
 						int bytesRead = ns.Read (buffer2, offset, leng);
+						if (bytesRead == 0)
+							return null;
 						offset += bytesRead;
 						leng -= bytesRead;
 					}
@@ -399,7 +407,7 @@ namespace Remote_Utility
 				while (true) {
 					byte[] buffer = ReadFile (stream);
 
-					if (Add_Buttons == true) {
+					if (Add_Buttons == true && buffer != null) {
 						GC.Collect (1);
 					} else if (SendPhotoAgain == true) {
 						SendPhotoAgain = false;
@@ -424,7 +432,10 @@ namespace Remote_Utility
 					}
 				}
 			} catch (System.Exception e) {
-				Toast.MakeText (this, e.Message, ToastLength.Short).Show ();
+				RunOnUiThread (() => {
+					Toast.MakeText (this, e.Message, ToastLength.Short).Show ();
+					clientClose ();
+				});
 			}
 
 		}
@@ -513,9 +524,11 @@ namespace Remote_Utility
 			//Verify if a Photo Take button was pressed
 			bool Photo_Button = false;
 			if (PhotoCommands != null) {
-				foreach (string photobtn in PhotoCommands) {
-					if (photobtn.Equals (btnPressed.Text)) {
-						Photo_Button = true;
+				lock (PhotoCommands) {
+					foreach (string photobtn in PhotoCommands) {
+						if (photobtn.Equals (btnPressed.Text)) {
+							Photo_Button = true;
+						}
 					}
 				}
 			}
@@ -538,6 +551,8 @@ namespace Remote_Utility
 		protected override void OnActivityResult (int requestCode, [GeneratedEnum] Result resultCode, Intent data)
 		{
 			base.OnActivityResult (requestCode, resultCode, data);
+			if (resultCode != Result.Ok)
+				return;
 
 			// Make it available in the gallery
 			Intent mediaScanIntent = new Intent (Intent.ActionMediaScannerScanFile);

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Android;
 using Android.Views;
 using Android.Widget;
@@ -153,8 +156,16 @@ public class AppTests : IDisposable
 		Assert.Equal (File.ReadAllBytes (Device.Camera), File.ReadAllBytes (Path.Combine (dir, "foto.jpg")));
 	}
 
+	// A cancelled camera sends no picture, not even the last one
 	[Fact]
-	public void PhotoButton_SendsTextThenPicture () => TakePhoto ();
+	public void PhotoButton_SendsTextThenPicture_NoneWhenCancelled ()
+	{
+		TakePhoto ();
+		Device.Camera = null;
+		Tap (Resource.Id.Image_Button_2);
+		Tap (Resource.Id.Image_Button_1);
+		Assert.Equal (["Foto", "Captura"], new[] { Heard (""), Heard ("") });
+	}
 
 	[Fact]
 	public void FotoFrame_ToastsAndSendsPhotoAgain ()
@@ -167,15 +178,38 @@ public class AppTests : IDisposable
 		Assert.Equal (File.ReadAllBytes (Device.Camera), File.ReadAllBytes (Path.Combine (dir, "foto.jpg")));
 	}
 
-	[Fact]
-	public void ExitFrame_BackToConnectScreenImageCleared ()
+	// A frame that is no image ends the session with a toast of the error
+	[Theory]
+	[InlineData ("EXIT", false)]
+	[InlineData ("no es una imagen", true)]
+	public void ExitFrame_BackToConnectScreenImageCleared (string frame, bool toast)
 	{
 		Connect ();
-		server.Send ("EXIT"u8.ToArray ());
+		server.Send (Encoding.ASCII.GetBytes (frame));
 		Heard ("conexion cerrada");
 		Until (() => View<View> (Resource.Id.Content).Visibility == ViewStates.Visible);
 		Assert.Equal (ViewStates.Gone, View<View> (Resource.Id.Image_Layout).Visibility);
 		Assert.Null (View<ImageView> (Resource.Id.image).Bitmap);
+		Assert.Equal (toast, Device.Printed.Any (p => p.StartsWith ("toast: ")));
+	}
+
+	// A server of its own that closes the connection after the BTNS frame, with no EXIT
+	[Fact]
+	public async Task ClosedConnection_BackToConnectScreen ()
+	{
+		var peer = new TcpListener (IPAddress.Loopback, 0);
+		peer.Start ();
+		Open ();
+		RemoteServer.WriteQr ($"127.0.0.1#{((IPEndPoint)peer.LocalEndpoint).Port}#1234#Foto", Device.Camera);
+		var tap = Task.Run (() => Tap (Resource.Id.btnQR));
+		using (var s = peer.AcceptTcpClient ().GetStream ()) {
+			s.ReadExactly (new byte ["PIN=1234\n".Length]);
+			foreach (var frame in new[] { "OK", "BTNS" })
+				s.Write ([.. BitConverter.GetBytes (frame.Length), .. Encoding.ASCII.GetBytes (frame)]);
+			await tap;
+			Assert.Equal (ViewStates.Visible, View<View> (Resource.Id.Image_Layout).Visibility);
+		}
+		Until (() => View<View> (Resource.Id.Content).Visibility == ViewStates.Visible);
 	}
 
 	[Fact]

@@ -362,7 +362,9 @@ namespace Android.Widget
 	{
 		string text;
 
-		public static Toast MakeText (Context context, string text, ToastLength duration) => new () { text = text };
+		// As on a phone, only a thread with a looper (here the UI thread) can make a toast
+		public static Toast MakeText (Context context, string text, ToastLength duration) =>
+			Thread.CurrentThread == Device.Ui ? new () { text = text } : throw new InvalidOperationException ("Can't toast on a thread that has no looper");
 
 		public void Show () => Device.Print ("toast: " + text);
 	}

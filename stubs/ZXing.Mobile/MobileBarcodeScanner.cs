@@ -14,12 +14,12 @@ namespace ZXing.Mobile
 		public static void Initialize (Android.App.Application app) { }
 
 		// null when the camera sees no code
-		public Task<Result> Scan ()
+		public Task<Result> Scan (MobileBarcodeScanningOptions options)
 		{
 			if (!File.Exists (Device.Camera))
 				return Task.FromResult<Result> (null);
 			var image = ImageResult.FromMemory (File.ReadAllBytes (Device.Camera), ColorComponents.RedGreenBlueAlpha);
-			return Task.FromResult (new BarcodeReaderGeneric ().Decode (new RGBLuminanceSource (image.Data, image.Width, image.Height, RGBLuminanceSource.BitmapFormat.RGBA32)));
+			return Task.FromResult (new BarcodeReaderGeneric { Options = { PossibleFormats = options.PossibleFormats } }.Decode (new RGBLuminanceSource (image.Data, image.Width, image.Height, RGBLuminanceSource.BitmapFormat.RGBA32)));
 		}
 	}
 }
