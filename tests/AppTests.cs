@@ -205,7 +205,7 @@ public class AppTests : IDisposable
 		using (var s = peer.AcceptTcpClient ().GetStream ()) {
 			s.ReadExactly (new byte ["PIN=1234\n".Length]);
 			foreach (var frame in new[] { "OK", "BTNS" })
-				s.Write ([.. BitConverter.GetBytes (frame.Length), .. Encoding.ASCII.GetBytes (frame)]);
+				server.Send (Encoding.ASCII.GetBytes (frame), s);
 			await tap;
 			Assert.Equal (ViewStates.Visible, View<View> (Resource.Id.Image_Layout).Visibility);
 		}
