@@ -111,7 +111,7 @@ namespace Remote_Utility
 			boton4.Click += buttonImage_Click;
 
 			var prefs = Android.App.Application.Context.GetSharedPreferences (Application.PackageName, FileCreationMode.Private);
-			string pre1 = prefs.GetString ("orientation", null);
+			string orientation = prefs.GetString ("orientation", null);
 
 		}
 
@@ -136,9 +136,9 @@ namespace Remote_Utility
 					CurrentIP = ip;
 					CurrentPort = Convert.ToInt32 (port);
 					var ping = new Ping ();
-					var indexedEntry = ping.Send (CurrentIP);
+					var reply = ping.Send (CurrentIP);
 
-					if (indexedEntry.Status == IPStatus.Success) {
+					if (reply.Status == IPStatus.Success) {
 						client.Connect (CurrentIP, CurrentPort);
 					}
 				}
