@@ -66,8 +66,7 @@ namespace Remote_Utility
 
 		private int ConvertPixelsToDp (float pixelValue)
 		{
-			var dp = (int)((pixelValue) / Resources.DisplayMetrics.Density);
-			return dp;
+			return (int)(pixelValue / Resources.DisplayMetrics.Density);
 		}
 
 		protected override void OnCreate (Bundle bundle)
