@@ -8,7 +8,7 @@ using Remote_Utility;
 using StbImageWriteSharp;
 using Xunit;
 
-// Each job driven as the Phone drives it, with the server stand-in as the desktop
+// The app driven as the Phone drives it, with the server stand-in as the desktop
 public class AppTests : IDisposable
 {
 	const string NoConnection = "toast: Conexion no establecida. Porfavor revise la configuración del servidor";
